@@ -340,6 +340,15 @@ public class DteProcessor
         // MntBruto is read from IdDoc and must be a plain integer, or int.Parse throws.
         if (!string.IsNullOrEmpty(mntBruto)) dte.MntBruto = int.Parse(mntBruto);
 
+        // En un envío del SII la fecha y el número de resolución y el RutEnvia van en la Carátula.
+        var caratula = doc.SelectSingleNode("//sii:Caratula", nsMgr) ?? doc.SelectSingleNode("//Caratula");
+        if (caratula != null)
+        {
+            dte.FechaResolucion = GetTextValue(caratula, "FchResol", nsMgr);
+            dte.NumeroResolucion = GetIntValue(caratula, "NroResol", nsMgr);
+            dte.RutEnvia = GetTextValue(caratula, "RutEnvia", nsMgr);
+        }
+
         return dte;
     }
 
@@ -361,8 +370,8 @@ public class DteProcessor
             throw new ArgumentException(
                 $"Tipo DTE del documento ({dte.TipoDte}) no coincide con el CAF ({caf.TipoDte}).");
 
-        // The reception date and resolution date are not read from XML by ParseDteFromXml, so a
-        // document loaded that way fails here unless FechaResolucion is set.
+        // ParseDteFromXml reads FechaResolucion from the envelope's Caratula, so a bare Documento
+        // without one fails here.
         if (string.IsNullOrEmpty(dte.FechaResolucion))
             throw new ArgumentException(
                 "FchResol (fecha de resolución SII) es requerida. Use --fch-resol YYYY-MM-DD");
