@@ -59,9 +59,8 @@ public static class LicenseConfig
     /// <summary>RUT efectivo al que está amarrada la app (de fábrica o del usuario), o vacío si está libre.</summary>
     public static string EffectiveLock(AppSettings s)
     {
-        // With a factory lock this returns empty, so IsLocked is false and RutMatches accepts any
-        // RUT.
-        if (IsFactoryLocked) return "";
+        // A factory lock wins over the user's lock.
+        if (IsFactoryLocked) return RutLock;
         return s?.LockedRut ?? "";
     }
 

@@ -6,6 +6,7 @@ using ZXing.Rendering;
 using Android.Graphics;
 using Android.Graphics.Pdf;
 using PageInfo = Android.Graphics.Pdf.PdfDocument.PageInfo;
+using Paint = Android.Graphics.Paint;
 
 namespace BoletaApp.Core;
 

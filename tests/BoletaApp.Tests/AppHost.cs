@@ -1,0 +1,59 @@
+using Android.Runtime;
+using BoletaApp.Core;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BoletaApp.Tests;
+
+/// <summary>
+/// Starts the app as the Android host does (MainApplication + OnCreate, then the launcher activity)
+/// over a fresh data folder.
+/// </summary>
+public sealed class AppHost : IDisposable
+{
+    public string Dir { get; } = Directory.CreateTempSubdirectory("boleta").FullName;
+    public TabbedPage Tabs { get; }
+    public BoletaService Svc => BoletaService.Instance;
+
+    public AppHost()
+    {
+        Environment.SetEnvironmentVariable("BOLETA_DATA_DIR", Dir);
+        new MainApplication(IntPtr.Zero, JniHandleOwnership.DoNotTransfer).OnCreate();
+        var activity = new MainActivity();
+        activity.OnCreate(null);
+        Tabs = (TabbedPage)((Window)activity.Window!).Page!;
+        Svc.Load();
+    }
+
+    public T Page<T>() where T : Page => Tabs.Children.Select(t => ((NavigationPage)t).RootPage).OfType<T>().Single();
+
+    /// <summary>Shows the page again, as a return to its tab does.</summary>
+    public static void Show(Page page)
+    {
+        page.SendDisappearing();
+        page.SendAppearing();
+    }
+
+    /// <summary>The control that shows this text or placeholder, searched through the page's tree.</summary>
+    public static T Find<T>(Element root, string text) where T : Element
+        => All<T>(root).First(e => e switch
+        {
+            Entry x => x.Placeholder == text,
+            Button x => x.Text == text,
+            Label x => x.Text == text,
+            _ => true,
+        });
+
+    public static IEnumerable<T> All<T>(Element root) where T : Element
+    {
+        if (root is T t) yield return t;
+        foreach (var child in ((IVisualTreeElement)root).GetVisualChildren().OfType<Element>())
+            foreach (var found in All<T>(child)) yield return found;
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("BOLETA_DATA_DIR", null);
+        Directory.Delete(Dir, true);
+    }
+}
