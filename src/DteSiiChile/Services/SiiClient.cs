@@ -29,6 +29,10 @@ public class SiiClient
     private readonly X509Certificate2 _certificate;
     private readonly bool _isProduction;
 
+    // SII_URL (e.g. http://127.0.0.1:5080) sends every call to that scheme and host instead.
+    private static string SiiHost(string host)
+        => Environment.GetEnvironmentVariable("SII_URL") is { Length: > 0 } url ? url.TrimEnd('/') : host;
+
     public SiiClient(X509Certificate2 certificate, bool isProduction = false)
     {
         _certificate = certificate;
@@ -55,7 +59,7 @@ public class SiiClient
         var token = await ObtenerTokenBoletaAsync();
 
         var (rutNum, dv) = SplitRut(rutEmisor);
-        var baseUrl = _isProduction ? ProdBoletaEnvioHost : CertBoletaEnvioHost;
+        var baseUrl = SiiHost(_isProduction ? ProdBoletaEnvioHost : CertBoletaEnvioHost);
         var url = $"{baseUrl}/recursos/v1/boleta.electronica.envio/{rutNum}-{dv}-{trackId}/estado";
 
         using var handler = CreateHandler();
@@ -95,7 +99,7 @@ public class SiiClient
 
     private async Task<string> ObtenerTokenBoletaAsync()
     {
-        var host = _isProduction ? ProdBoletaSeedTokenHost : CertBoletaSeedTokenHost;
+        var host = SiiHost(_isProduction ? ProdBoletaSeedTokenHost : CertBoletaSeedTokenHost);
         var seedUrl = $"{host}/recursos/v1/boleta.electronica.semilla";
         var seedResponse = await HttpGetWithCert(seedUrl);
         var semilla = ExtractXmlValue(seedResponse, "SEMILLA");
@@ -116,7 +120,7 @@ public class SiiClient
 
     private async Task<SiiResponse> UploadBoletaAsync(string xmlContent, string rutEmisor, string rutEnvia, string token)
     {
-        var baseUrl = _isProduction ? ProdBoletaEnvioHost : CertBoletaEnvioHost;
+        var baseUrl = SiiHost(_isProduction ? ProdBoletaEnvioHost : CertBoletaEnvioHost);
         var uploadUrl = $"{baseUrl}/recursos/v1/boleta.electronica.envio";
 
         var (rutSender, dvSender) = SplitRut(rutEnvia);
@@ -196,7 +200,7 @@ public class SiiClient
 
     private async Task<string> ObtenerTokenDteAsync()
     {
-        var host = _isProduction ? ProdDteHost : CertDteHost;
+        var host = SiiHost(_isProduction ? ProdDteHost : CertDteHost);
 
         var getSeedSoap = "<soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\">\n<soapenv:Header/>\n<soapenv:Body>\n<getSeed/>\n</soapenv:Body>\n</soapenv:Envelope>";
 
@@ -224,7 +228,7 @@ public class SiiClient
 
     private async Task<SiiResponse> UploadDteAsync(string xmlContent, string rutEmisor, string rutEnvia, string token)
     {
-        var host = _isProduction ? ProdDteHost : CertDteHost;
+        var host = SiiHost(_isProduction ? ProdDteHost : CertDteHost);
         var uploadUrl = $"{host}/cgi_dte/UPL/DTEUpload";
 
         var (rutSender, dvSender) = SplitRut(rutEnvia);
@@ -500,8 +504,8 @@ public class SiiClient
     {
         // The portal pages are chained by cookies and Referer headers in one shared client, so the
         // steps must run in order on the same handler.
-        var foliosHost = _isProduction ? ProdDteHost : CertDteHost;
-        var autHost = "https://herculesr.sii.cl";
+        var foliosHost = SiiHost(_isProduction ? ProdDteHost : CertDteHost);
+        var autHost = SiiHost("https://herculesr.sii.cl");
 
         var (rutNum, dv) = SplitRut(rutEmpresa);
 
