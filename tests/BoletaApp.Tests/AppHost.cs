@@ -34,6 +34,18 @@ public sealed class AppHost : IDisposable
         page.SendAppearing();
     }
 
+    /// <summary>
+    /// Clicks a button whose async handler ends in an alert: without a platform the alert never
+    /// closes, so the click runs outside xunit's wait for async void methods.
+    /// </summary>
+    public static void ClickWithoutWaiting(Button button)
+    {
+        var context = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(null);
+        try { button.SendClicked(); }
+        finally { SynchronizationContext.SetSynchronizationContext(context); }
+    }
+
     /// <summary>The control that shows this text or placeholder, searched through the page's tree.</summary>
     public static T Find<T>(Element root, string text) where T : Element
         => All<T>(root).First(e => e switch

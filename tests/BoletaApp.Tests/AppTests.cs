@@ -171,6 +171,9 @@ public class AppTests
         AppHost.Find<Button>(fila, "✕").SendClicked();
         Assert.Equal($"${500:N0}", total.Text);
         Assert.True(list.ItemsSource.Cast<BoletaLineItem>().Single().Exento);
+
+        AppHost.ClickWithoutWaiting(AppHost.Find<Button>(page, "EMITIR BOLETA"));
+        Assert.Contains(AppHost.All<Label>(page), l => l.Text?.StartsWith("Falta el certificado") == true);
     }
 
     [Fact]
@@ -184,9 +187,12 @@ public class AppTests
         };
         var emisor = new EmisorConfig { Rut = Fixtures.RutEmisor, RazonSocial = "Panadería" };
 
-        Assert.Equal(384, Android.Graphics.BitmapFactory.DecodeFile(ReceiptRenderer.RenderPng(rec, emisor, 58))!.Width);
+        var sinLogo = Android.Graphics.BitmapFactory.DecodeFile(ReceiptRenderer.RenderPng(rec, emisor, 58))!;
+        Assert.Equal(384, sinLogo.Width);
         var png = ReceiptRenderer.RenderPng(rec, emisor, 80);
         Assert.Equal(576, Android.Graphics.BitmapFactory.DecodeFile(png)!.Width);
+        emisor.LogoPath = png;
+        Assert.True(Android.Graphics.BitmapFactory.DecodeFile(ReceiptRenderer.RenderPng(rec, emisor, 58))!.Height > sinLogo.Height);
         Assert.StartsWith("%PDF", File.ReadAllText(ReceiptRenderer.PngToPdf(png)));
 
         PrintHelper.Imprimir(rec, emisor, 58);
@@ -195,6 +201,10 @@ public class AppTests
         await PrintHelper.ShareBoleta(rec, emisor, 58);
         Assert.StartsWith("%PDF", File.ReadAllText(Path.Combine(host.Dir, "share", "boleta_39_7.pdf")));
         await Assert.ThrowsAsync<FileNotFoundException>(() => PrintHelper.ShareXml(rec));
+        rec.XmlFile = Path.Combine(host.Dir, "boleta_39_7.xml");
+        File.WriteAllText(rec.XmlFile, "<EnvioBOLETA/>");
+        await PrintHelper.ShareXml(rec);
+        Assert.Equal("<EnvioBOLETA/>", File.ReadAllText(Path.Combine(host.Dir, "share", "boleta_39_7.xml")));
     }
 
     [Fact]

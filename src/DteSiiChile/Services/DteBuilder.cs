@@ -236,7 +236,7 @@ public static class DteBuilder
     /// </summary>
     private static string RoundUp(decimal value) => ((long)Math.Ceiling(value)).ToString();
 
-    private static string EscapeXml(string value)
+    internal static string EscapeXml(string value)
     {
         // Null and empty pass through unchanged, so a null RUT gives an empty element.
         if (string.IsNullOrEmpty(value)) return value;

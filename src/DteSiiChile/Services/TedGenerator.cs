@@ -15,14 +15,14 @@ public static class TedGenerator
     {
         var sb = new StringBuilder();
         sb.Append("<DD>");
-        sb.Append($"<RE>{Escape(dte.RutEmisor)}</RE>");
+        sb.Append($"<RE>{DteBuilder.EscapeXml(dte.RutEmisor)}</RE>");
         sb.Append($"<TD>{dte.TipoDte}</TD>");
         sb.Append($"<F>{dte.Folio}</F>");
-        sb.Append($"<FE>{Escape(dte.FechaEmision)}</FE>");
-        sb.Append($"<RR>{Escape(dte.RutReceptor)}</RR>");
-        sb.Append($"<RSR>{Escape(Cut(dte.RazonSocialReceptor))}</RSR>");
+        sb.Append($"<FE>{DteBuilder.EscapeXml(dte.FechaEmision)}</FE>");
+        sb.Append($"<RR>{DteBuilder.EscapeXml(dte.RutReceptor)}</RR>");
+        sb.Append($"<RSR>{DteBuilder.EscapeXml(Cut(dte.RazonSocialReceptor))}</RSR>");
         sb.Append($"<MNT>{(long)Math.Ceiling(dte.MontoTotal)}</MNT>");
-        sb.Append($"<IT1>{Escape(Cut(dte.Items.FirstOrDefault()?.NombreItem))}</IT1>");
+        sb.Append($"<IT1>{DteBuilder.EscapeXml(Cut(dte.Items.FirstOrDefault()?.NombreItem))}</IT1>");
         sb.Append(caf.CafXml);
         sb.Append($"<TSTED>{timestamp}</TSTED>");
         sb.Append("</DD>");
@@ -78,8 +78,4 @@ public static class TedGenerator
 
     private static string Cut(string? value)
         => value is { Length: > 40 } ? value[..40] : value ?? "";
-
-    private static string Escape(string? value)
-        => (value ?? "").Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;")
-                        .Replace("\"", "&quot;").Replace("'", "&apos;");
 }
