@@ -70,7 +70,6 @@ namespace Android.Graphics
             internal SKEncodedImageFormat Sk { get; }
             private CompressFormat(SKEncodedImageFormat sk) => Sk = sk;
             public static CompressFormat? Png { get; } = new(SKEncodedImageFormat.Png);
-            public static CompressFormat? Jpeg { get; } = new(SKEncodedImageFormat.Jpeg);
         }
 
         public static Bitmap? CreateBitmap(int width, int height, Config config)

@@ -46,10 +46,7 @@ internal static class Host
 
         public Task RequestAsync(ShareFileRequest request) => Copy(request.Title, request.File.FullPath);
 
-        public async Task RequestAsync(ShareMultipleFilesRequest request)
-        {
-            foreach (var f in request.Files) await Copy(request.Title, f.FullPath);
-        }
+        public Task RequestAsync(ShareMultipleFilesRequest request) => throw new NotSupportedException();
 
         private static Task Copy(string? title, string path)
         {

@@ -34,7 +34,7 @@ static void Print(Element element, int depth)
     switch (element)
     {
         case Label l when !string.IsNullOrEmpty(l.Text): Console.WriteLine(pad + l.Text); break;
-        case Entry e: Console.WriteLine($"{pad}[{(string.IsNullOrEmpty(e.Text) ? e.Placeholder : e.Text)}]"); break;
+        case Entry e: Console.WriteLine($"{pad}[{(string.IsNullOrEmpty(e.Text) ? e.Placeholder : e.IsPassword ? new string('•', e.Text.Length) : e.Text)}]"); break;
         case Button b: Console.WriteLine($"{pad}< {b.Text} >"); break;
         case Switch s: Console.WriteLine($"{pad}({(s.IsToggled ? "ON" : "OFF")})"); break;
         case Picker p: Console.WriteLine($"{pad}{p.Title}: {p.SelectedItem}"); break;

@@ -1,7 +1,6 @@
 using System.Text;
 using System.Text.Json;
 using BoletaApp.Core;
-using DteSiiChile.Services;
 
 namespace BoletaApp.Tests;
 
