@@ -234,7 +234,7 @@ public static class DteBuilder
     /// Ceiling rounds toward positive infinity, so 10.1 gives 11 and -10.1 gives -10; the cast to
     /// long overflows for values beyond its range.
     /// </summary>
-    private static string RoundUp(decimal value) => ((long)Math.Ceiling(value)).ToString();
+    internal static string RoundUp(decimal value) => ((long)Math.Ceiling(value)).ToString();
 
     internal static string EscapeXml(string value)
     {

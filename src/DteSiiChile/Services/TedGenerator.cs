@@ -21,7 +21,7 @@ public static class TedGenerator
         sb.Append($"<FE>{DteBuilder.EscapeXml(dte.FechaEmision)}</FE>");
         sb.Append($"<RR>{DteBuilder.EscapeXml(dte.RutReceptor)}</RR>");
         sb.Append($"<RSR>{DteBuilder.EscapeXml(Cut(dte.RazonSocialReceptor))}</RSR>");
-        sb.Append($"<MNT>{(long)Math.Ceiling(dte.MontoTotal)}</MNT>");
+        sb.Append($"<MNT>{DteBuilder.RoundUp(dte.MontoTotal)}</MNT>");
         sb.Append($"<IT1>{DteBuilder.EscapeXml(Cut(dte.Items.FirstOrDefault()?.NombreItem))}</IT1>");
         sb.Append(caf.CafXml);
         sb.Append($"<TSTED>{timestamp}</TSTED>");
