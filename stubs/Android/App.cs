@@ -1,6 +1,9 @@
 // Stand-in for Android's application model (Mono.Android: Android.App, Android.Content,
-// Android.OS, Android.Runtime) and MAUI's Android host classes, as far as the app's files use them.
-// The AndroidHost program plays the OS: it creates the [Application] and the MainLauncher activity.
+// Android.OS, Android.Net, Android.Provider, Android.Runtime) and MAUI's Android host classes, as far
+// as the app's files use them. The AndroidHost program plays the OS: it creates the [Application] and
+// the MainLauncher activity. The stand-in device runs API level 34 and has granted the app
+// "all files access"; an activity started through an intent is only written on the console.
+using Microsoft.Maui.Controls;
 using Microsoft.Maui.Hosting;
 
 namespace Android.Runtime
@@ -12,11 +15,74 @@ namespace Android.OS
 {
     /// <summary>Saved instance state handed to an activity's OnCreate.</summary>
     public class Bundle { }
+
+    public enum BuildVersionCodes { UpsideDownCake = 34 }
+
+    public static class Build
+    {
+        public static class VERSION
+        {
+            public static BuildVersionCodes SdkInt => BuildVersionCodes.UpsideDownCake;
+        }
+    }
+
+    public static class Environment
+    {
+        /// <summary>Whether the app holds "all files access" (MANAGE_EXTERNAL_STORAGE).</summary>
+        public static bool IsExternalStorageManager => true;
+    }
+}
+
+namespace Android.Net
+{
+    public class Uri
+    {
+        private readonly string _text;
+
+        private Uri(string text) => _text = text;
+
+        public static Uri Parse(string text) => new(text);
+
+        public override string ToString() => _text;
+    }
+}
+
+namespace Android.Provider
+{
+    public static class Settings
+    {
+        public const string ActionManageAppAllFilesAccessPermission = "android.settings.MANAGE_APP_ALL_FILES_ACCESS_PERMISSION";
+        public const string ActionManageAllFilesAccessPermission = "android.settings.MANAGE_ALL_FILES_ACCESS_PERMISSION";
+    }
 }
 
 namespace Android.Content
 {
-    public class Context { }
+    public class Context
+    {
+        public string PackageName => App.Application.Context.GetType().Namespace!.ToLowerInvariant();
+
+        public void StartActivity(Intent intent) => Console.WriteLine($"[android] {intent.Action} {intent.Data}");
+    }
+
+    [Flags]
+    public enum ActivityFlags { NewTask = 0x10000000 }
+
+    public class Intent
+    {
+        public Intent(string action, Net.Uri? data = null)
+        {
+            Action = action;
+            Data = data;
+        }
+
+        public string Action { get; }
+
+        public Net.Uri? Data { get; }
+
+        /// <summary>The stand-in starts no task, so the flags change nothing.</summary>
+        public Intent AddFlags(ActivityFlags flags) => this;
+    }
 }
 
 namespace Android.Content.PM
@@ -53,7 +119,10 @@ namespace Android.App
 
     public class Application : Content.Context
     {
-        public Application(IntPtr handle, Runtime.JniHandleOwnership ownership) { }
+        public Application(IntPtr handle, Runtime.JniHandleOwnership ownership) => Context = this;
+
+        /// <summary>The application's context.</summary>
+        public static Content.Context Context { get; private set; } = null!;
 
         public virtual void OnCreate() { }
     }
@@ -91,7 +160,10 @@ namespace Microsoft.Maui
         }
     }
 
-    /// <summary>MAUI's Android activity: on create it opens the application's window.</summary>
+    /// <summary>
+    /// MAUI's Android activity: on create it opens the application's window. The window, its page and
+    /// each tab's page get the host's handler, so that the pages' dialogs reach the host.
+    /// </summary>
     public class MauiAppCompatActivity : Android.App.Activity
     {
         public IWindow? Window { get; private set; }
@@ -101,7 +173,13 @@ namespace Microsoft.Maui
         {
             Current = this;
             var app = MauiApplication.Current;
-            Window = app.Application.CreateWindow(new ActivationState(new MauiContext(app.Services)));
+            var window = (Window)app.Application.CreateWindow(new ActivationState(new MauiContext(app.Services)));
+            Window = window;
+            window.Handler = new Host.Handler();
+            var page = window.Page!;
+            page.Handler = new Host.Handler();
+            foreach (var tab in (page as TabbedPage)?.Children ?? Enumerable.Empty<Page>())
+                ((tab as NavigationPage)?.RootPage ?? tab).Handler = new Host.Handler();
         }
     }
 }

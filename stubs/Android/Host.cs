@@ -1,9 +1,15 @@
-// Stand-in for the parts of MAUI Essentials that the Android platform provides: the app data
-// folder (from BOLETA_DATA_DIR), sharing (a copy into share/ under that folder) and an inline
-// dispatcher. MAUI's own setters for these are internal, so they are reached by reflection.
+// Stand-in for the parts of MAUI Essentials and MAUI's handlers that the Android platform provides:
+// the app data folder (from BOLETA_DATA_DIR), sharing (a copy into share/ under that folder), the
+// system file picker and the dialogs (both written on the console and answered on standard input),
+// an inline dispatcher, and a handler that draws nothing. MAUI's own setters for these are
+// internal, so they are reached by reflection.
 using System.Reflection;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Controls.Internals;
 using Microsoft.Maui.Dispatching;
+using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Storage;
 
 namespace Microsoft.Maui;
@@ -25,6 +31,7 @@ internal static class Host
     {
         SetInternal(typeof(FileSystem), "SetCurrent", new HostFileSystem());
         SetInternal(typeof(Share), "SetDefault", new HostShare());
+        SetInternal(typeof(FilePicker), "SetDefault", new HostFilePicker());
         DispatcherProvider.SetCurrent(new InlineDispatcher());
     }
 
@@ -56,6 +63,48 @@ internal static class Host
             Console.WriteLine($"[compartir] {title}: {dest}");
             return Task.CompletedTask;
         }
+    }
+
+    /// <summary>The picker asks for the chosen file's path; an empty line or the end of input cancels.</summary>
+    private sealed class HostFilePicker : IFilePicker
+    {
+        public Task<FileResult?> PickAsync(PickOptions? options = null)
+        {
+            Console.WriteLine($"[archivo] {options?.PickerTitle}");
+            var path = Console.ReadLine();
+            return Task.FromResult(string.IsNullOrEmpty(path) ? null : new FileResult(path));
+        }
+
+        public Task<IEnumerable<FileResult>?> PickMultipleAsync(PickOptions? options = null) => throw new NotSupportedException();
+    }
+
+    /// <summary>A dialog: the line equal to the accept button's text taps it; any other line, or none, taps cancel.</summary>
+    private static Task<bool> Alert(Page page, AlertArguments args)
+    {
+        Console.WriteLine($"[diálogo] {args.Title}: {args.Message} [{string.Join(" / ", new[] { args.Accept, args.Cancel }.Where(b => b != null))}]");
+        return Task.FromResult(Console.ReadLine() == args.Accept);
+    }
+
+    /// <summary>The handler of the window and its pages: no platform view; its context holds the dialogs.</summary>
+    internal sealed class Handler : IViewHandler
+    {
+        private static readonly IMauiContext Context = new MauiContext(new ServiceCollection()
+            .AddKeyedSingleton<Func<Page, AlertArguments, Task<bool>>>("Microsoft.Maui.Controls.DisplayAlert", (_, _) => Alert)
+            .BuildServiceProvider());
+
+        public IMauiContext? MauiContext => Context;
+        public IElement? VirtualView { get; private set; }
+        IView? IViewHandler.VirtualView => VirtualView as IView;
+        public object? PlatformView => null;
+        public object? ContainerView => null;
+        public bool HasContainer { get; set; }
+        public void SetMauiContext(IMauiContext mauiContext) { }
+        public void SetVirtualView(IElement view) => VirtualView = view;
+        public void UpdateValue(string property) { }
+        public void Invoke(string command, object? args = null) { }
+        public void DisconnectHandler() => VirtualView = null;
+        public Size GetDesiredSize(double widthConstraint, double heightConstraint) => Size.Zero;
+        public void PlatformArrange(Rect frame) { }
     }
 
     private sealed class InlineDispatcher : IDispatcher, IDispatcherProvider

@@ -14,10 +14,12 @@ public sealed class AppHost : IDisposable
     public string Dir { get; } = Directory.CreateTempSubdirectory("boleta").FullName;
     public TabbedPage Tabs { get; }
     public BoletaService Svc => BoletaService.Instance;
+    private readonly TextWriter _consola = Console.Out;
 
     public AppHost()
     {
         Environment.SetEnvironmentVariable("BOLETA_DATA_DIR", Dir);
+        Responder();
         new MainApplication(IntPtr.Zero, JniHandleOwnership.DoNotTransfer).OnCreate();
         var activity = new MainActivity();
         activity.OnCreate(null);
@@ -35,15 +37,15 @@ public sealed class AppHost : IDisposable
     }
 
     /// <summary>
-    /// Clicks a button whose async handler ends in an alert: without a platform the alert never
-    /// closes, so the click runs outside xunit's wait for async void methods.
+    /// Answers the host's file picks and dialogs with these lines, in order (no more lines: cancel),
+    /// and returns what the host writes on the console.
     /// </summary>
-    public static void ClickWithoutWaiting(Button button)
+    public StringWriter Responder(params string[] lines)
     {
-        var context = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(null);
-        try { button.SendClicked(); }
-        finally { SynchronizationContext.SetSynchronizationContext(context); }
+        Console.SetIn(new StringReader(string.Join("\n", lines)));
+        var salida = new StringWriter();
+        Console.SetOut(salida);
+        return salida;
     }
 
     /// <summary>The control that shows this text or placeholder, searched through the page's tree.</summary>
@@ -66,6 +68,8 @@ public sealed class AppHost : IDisposable
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("BOLETA_DATA_DIR", null);
+        Console.SetOut(_consola);
+        Console.SetIn(new StringReader(""));
         Directory.Delete(Dir, true);
     }
 }

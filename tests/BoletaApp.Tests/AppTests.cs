@@ -38,31 +38,53 @@ public class AppTests
     }
 
     [Fact]
-    public void Certificado_SeGuardaConSuRut_YClaveErradaNoGuardaNada()
+    public void Certificado_SinClaveSeAvisa_ConClaveSeGuardaYLlenaElRutEnvia()
     {
         using var host = new AppHost();
-        var pfx = Fixtures.Pfx("secreta", "12345678-5");
+        var config = host.Page<ConfigPage>();
+        config.SendAppearing();
+        var pfx = Path.Combine(host.Dir, "firma.pfx");
+        File.WriteAllBytes(pfx, Fixtures.Pfx("secreta", "12345678-5"));
+        var boton = AppHost.Find<Button>(config, "Elegir archivo .pfx");
 
-        Assert.ThrowsAny<Exception>(() => host.Svc.CargarCertificadoDesdeBytes(pfx, "otra"));
+        var salida = host.Responder(pfx, "OK");
+        boton.SendClicked();
+        Assert.Contains("Escribe primero la clave del certificado.", salida.ToString());
         Assert.False(host.Svc.Settings.HayCert);
-        Assert.False(File.Exists(Path.Combine(host.Dir, "certificado.pfx")));
 
-        host.Svc.CargarCertificadoDesdeBytes(pfx, "secreta");
+        AppHost.Find<Entry>(config, "Clave del certificado").Text = "secreta";
+        host.Responder(pfx);
+        boton.SendClicked();
+        Assert.Equal("Certificado cargado ✓", config.FindByName<Label>("CertLabel").Text);
+        Assert.Equal("12345678-5", AppHost.Find<Entry>(config, "RUT que envía = RUT del certificado (.pfx)").Text);
         Assert.True(host.Svc.Settings.HayCert);
-        Assert.Equal("12345678-5", host.Svc.LeerRutDelCertificado());
+        Assert.Equal("12345678-5", host.Svc.Emisor.RutEnvia);
     }
 
     [Fact]
-    public void Caf_SeGuardaConSuRangoYProximoFolio()
+    public void Certificado_ClaveErradaNoGuardaNada()
     {
         using var host = new AppHost();
 
-        var msg = host.Svc.CargarCafDesdeBytes(Encoding.UTF8.GetBytes(Fixtures.Caf(39, 101, 150)));
+        Assert.ThrowsAny<Exception>(() => host.Svc.CargarCertificadoDesdeBytes(Fixtures.Pfx("secreta"), "otra"));
+        Assert.False(host.Svc.Settings.HayCert);
+        Assert.False(File.Exists(Path.Combine(host.Dir, "certificado.pfx")));
+    }
 
-        Assert.Equal("CAF tipo 39 cargado: folios 101-150", msg);
+    [Fact]
+    public void Caf_MuestraTipoYRango_YFijaElProximoFolio()
+    {
+        using var host = new AppHost();
+        var config = host.Page<ConfigPage>();
+        var caf = Path.Combine(host.Dir, "caf.xml");
+        File.WriteAllText(caf, Fixtures.Caf(39, 101, 150));
+
+        host.Responder(caf);
+        AppHost.Find<Button>(config, "Cargar CAF (.xml)").SendClicked();
+
+        Assert.Equal("CAF tipo 39: folios 101-150 (próximo #101)", config.FindByName<Label>("CafLabel").Text);
         var s = host.Svc.Settings;
         Assert.Equal((39, 101, 150, 101), (s.CafTipo, s.FolioDesde, s.FolioHasta, s.ProximoFolio));
-        Assert.True(s.HayCaf);
         Assert.Equal(Path.Combine(host.Dir, "caf_39.xml"), s.CafPath);
     }
 
@@ -85,17 +107,37 @@ public class AppTests
     }
 
     [Fact]
-    public void Licencia_AlteradaEsRechazada_YNoCambiaElAmarre()
+    public void Licencia_AlteradaEsRechazada_YLaAppSigueSinActivar()
     {
         using var host = new AppHost();
-        var firma = Convert.ToBase64String(new byte[256]);
+        var config = host.Page<ConfigPage>();
+        config.SendAppearing();
+        var lic = Path.Combine(host.Dir, "boletas.lic");
+        File.WriteAllText(lic, $"{{\"rut\":\"76543210-3\",\"sig\":\"{Convert.ToBase64String(new byte[256])}\"}}");
 
-        var ex = Assert.Throws<Exception>(() => host.Svc.ImportarLicenciaDesdeJson($"{{\"rut\":\"76543210-3\",\"sig\":\"{firma}\"}}"));
+        var salida = host.Responder(lic);
+        AppHost.Find<Button>(config, "Importar licencia (.lic)").SendClicked();
 
-        Assert.Contains("Licencia inválida", ex.Message);
+        Assert.Contains("No se pudo importar la licencia: Licencia inválida", salida.ToString());
+        Assert.Contains("App SIN activar", config.FindByName<Label>("LockStatusLabel").Text);
         Assert.False(host.Svc.EstaAmarrada);
-        Assert.False(host.Svc.Activada);
         Assert.Null(LicenseConfig.VerifyLicense("{\"rut\":\"76543210-3\"}"));
+    }
+
+    [Fact]
+    public void PedirFolios_TrasConfirmar_SeDetieneEnLaLicencia()
+    {
+        using var host = new AppHost();
+        host.Svc.CargarCertificadoDesdeBytes(Fixtures.Pfx("clave"), "clave");
+        var config = host.Page<ConfigPage>();
+        config.SendAppearing();
+        AppHost.Find<Entry>(config, "RUT emisor (ej: 11111111-1)").Text = Fixtures.RutEmisor;
+
+        var salida = host.Responder("Sí, pedir");
+        AppHost.Find<Button>(config, "Pedir folios 39").SendClicked();
+
+        Assert.Contains("¿Continuar?", salida.ToString());
+        Assert.StartsWith("No se pudieron pedir folios: Esta app requiere una licencia", config.FindByName<Label>("StatusLabel").Text);
     }
 
     [Theory]
@@ -134,9 +176,6 @@ public class AppTests
         svc.Emisor.Rut = Fixtures.RutEmisor;
         Assert.StartsWith("Esta app requiere una licencia.", await Emitir(item));
         Assert.Empty(svc.Historial);
-
-        var ex = await Assert.ThrowsAsync<Exception>(() => svc.PedirFoliosAsync(10));
-        Assert.StartsWith("Esta app requiere una licencia.", ex.Message);
     }
 
     [Fact]
@@ -171,7 +210,7 @@ public class AppTests
         Assert.Equal($"${500:N0}", total.Text);
         Assert.True(list.ItemsSource.Cast<BoletaLineItem>().Single().Exento);
 
-        AppHost.ClickWithoutWaiting(AppHost.Find<Button>(page, "EMITIR BOLETA"));
+        AppHost.Find<Button>(page, "EMITIR BOLETA").SendClicked();
         Assert.Contains(AppHost.All<Label>(page), l => l.Text?.StartsWith("Falta el certificado") == true);
     }
 
