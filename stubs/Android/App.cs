@@ -60,7 +60,7 @@ namespace Android.Content
 {
     public class Context
     {
-        public string PackageName => App.Application.Context.GetType().Namespace!.ToLowerInvariant();
+        public string PackageName => GetType().Namespace!.ToLowerInvariant();
 
         public void StartActivity(Intent intent) => Console.WriteLine($"[android] {intent.Action} {intent.Data}");
     }

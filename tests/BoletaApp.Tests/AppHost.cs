@@ -14,6 +14,7 @@ public sealed class AppHost : IDisposable
     public string Dir { get; } = Directory.CreateTempSubdirectory("boleta").FullName;
     public TabbedPage Tabs { get; }
     public BoletaService Svc => BoletaService.Instance;
+    private readonly TextReader _entrada = Console.In;
     private readonly TextWriter _consola = Console.Out;
 
     public AppHost()
@@ -69,7 +70,7 @@ public sealed class AppHost : IDisposable
     {
         Environment.SetEnvironmentVariable("BOLETA_DATA_DIR", null);
         Console.SetOut(_consola);
-        Console.SetIn(new StringReader(""));
+        Console.SetIn(_entrada);
         Directory.Delete(Dir, true);
     }
 }

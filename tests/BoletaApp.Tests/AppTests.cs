@@ -83,8 +83,10 @@ public class AppTests
         AppHost.Find<Button>(config, "Cargar CAF (.xml)").SendClicked();
 
         Assert.Equal("CAF tipo 39: folios 101-150 (próximo #101)", config.FindByName<Label>("CafLabel").Text);
+        Assert.Equal("CAF tipo 39 cargado: folios 101-150", config.FindByName<Label>("StatusLabel").Text);
         var s = host.Svc.Settings;
         Assert.Equal((39, 101, 150, 101), (s.CafTipo, s.FolioDesde, s.FolioHasta, s.ProximoFolio));
+        Assert.True(s.HayCaf);
         Assert.Equal(Path.Combine(host.Dir, "caf_39.xml"), s.CafPath);
     }
 
@@ -121,6 +123,7 @@ public class AppTests
         Assert.Contains("No se pudo importar la licencia: Licencia inválida", salida.ToString());
         Assert.Contains("App SIN activar", config.FindByName<Label>("LockStatusLabel").Text);
         Assert.False(host.Svc.EstaAmarrada);
+        Assert.False(host.Svc.Activada);
         Assert.Null(LicenseConfig.VerifyLicense("{\"rut\":\"76543210-3\"}"));
     }
 
