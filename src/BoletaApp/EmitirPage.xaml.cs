@@ -150,7 +150,10 @@ public partial class EmitirPage : ContentPage
                 $"Boleta #{result.Record.Folio} enviada.\nTrackID: {result.Record.TrackId}",
                 "Imprimir / Compartir", "Listo");
             if (print)
-                await PrintHelper.ShareBoleta(result.Record, _svc.Emisor, _svc.Settings.AnchoMm);
+            {
+                try { await PrintHelper.ShareBoleta(result.Record, _svc.Emisor, _svc.Settings.AnchoMm); }
+                catch (Exception ex) { await DisplayAlert("Compartir", ex.Message, "OK"); }
+            }
         }
         else
         {

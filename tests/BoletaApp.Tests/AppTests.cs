@@ -88,6 +88,12 @@ public class AppTests
         Assert.Equal((39, 101, 150, 101), (s.CafTipo, s.FolioDesde, s.FolioHasta, s.ProximoFolio));
         Assert.True(s.HayCaf);
         Assert.Equal(Path.Combine(host.Dir, "caf_39.xml"), s.CafPath);
+
+        // Reloaded after folio 102 was sent (and 110 rejected), the CAF goes on from 103.
+        host.Svc.Historial.AddRange([new BoletaRecord { Tipo = 39, Folio = 110 }, new BoletaRecord { Tipo = 39, Folio = 102, TrackId = "7" }]);
+        host.Responder(caf);
+        AppHost.Find<Button>(config, "Cargar CAF (.xml)").SendClicked();
+        Assert.Equal("CAF tipo 39: folios 101-150 (próximo #103)", config.FindByName<Label>("CafLabel").Text);
     }
 
     [Fact]

@@ -58,8 +58,8 @@ public class BoletaService
 
         // Save as caf_{tipo}.xml
         var dest = Path.Combine(AppStore.DataDir, $"caf_{info.TipoDte}.xml");
-        // Overwrites any earlier CAF of the same type, and ProximoFolio is reset to the new range
-        // start, so folios already used from a reloaded file would be offered again.
+        // Overwrites any earlier CAF of the same type; ProximoFolio goes past the folios of this
+        // range that the history shows as sent, so a reloaded file does not offer them again.
         File.Copy(tempPath, dest, true);
         try { File.Delete(tempPath); } catch { }
 
@@ -67,7 +67,8 @@ public class BoletaService
         Settings.CafTipo = info.TipoDte;
         Settings.FolioDesde = info.FolioDesde;
         Settings.FolioHasta = info.FolioHasta;
-        Settings.ProximoFolio = info.FolioDesde;
+        Settings.ProximoFolio = Historial.Where(r => r.Tipo == info.TipoDte && !string.IsNullOrEmpty(r.TrackId) && r.Folio >= info.FolioDesde && r.Folio <= info.FolioHasta)
+            .Select(r => r.Folio + 1).DefaultIfEmpty(info.FolioDesde).Max();
         SaveSettings();
         return $"CAF tipo {info.TipoDte} cargado: folios {info.FolioDesde}-{info.FolioHasta}";
     }

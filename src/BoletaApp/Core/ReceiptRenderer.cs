@@ -325,10 +325,13 @@ public static class ReceiptRenderer
         page.Canvas.DrawBitmap(bmp, 0, 0, null);
         doc.FinishPage(page);
         string pdf = System.IO.Path.ChangeExtension(pngPath, ".pdf");
-        using (var fso = File.Create(pdf))
-            doc.WriteTo(fso);
-        // The document is closed only after WriteTo has finished writing to the stream.
-        doc.Close();
+        // The document is closed after WriteTo has finished writing to the stream, or failed.
+        try
+        {
+            using (var fso = File.Create(pdf))
+                doc.WriteTo(fso);
+        }
+        finally { doc.Close(); }
         return pdf;
     }
 
