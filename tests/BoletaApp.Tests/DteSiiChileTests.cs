@@ -66,7 +66,11 @@ public class DteSiiChileTests
         var path = Path.GetTempFileName();
         var original = Fixtures.Documento(39, 7);
         original.NumeroResolucion = 80;
-        processor.ProcessDual(original, caf, path);
+        original.Items[0].Cantidad = 1.5;
+        var cultura = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new("es-CL");
+        try { processor.ProcessDual(original, caf, path); }
+        finally { System.Globalization.CultureInfo.CurrentCulture = cultura; }
 
         var again = processor.ProcessFromXml(path, caf);
 
@@ -76,6 +80,7 @@ public class DteSiiChileTests
         Assert.Contains("<NroResol>80</NroResol>", again);
         Assert.Contains("<RutEnvia>11111111-1</RutEnvia>", again);
         Assert.Contains("<NmbItem>Pan amasado</NmbItem>", again);
+        Assert.Contains("<QtyItem>1.5</QtyItem>", again);
         File.Delete(path);
     }
 

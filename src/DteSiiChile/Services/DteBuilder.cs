@@ -141,7 +141,7 @@ public static class DteBuilder
             if (!string.IsNullOrEmpty(item.DescripcionItem?.Trim()))
                 sb.Append($"\r\n<DscItem>{EscapeXml(item.DescripcionItem.Trim())}</DscItem>");
             if (item.Cantidad > 0)
-                sb.Append($"\r\n<QtyItem>{item.Cantidad}</QtyItem>");
+                sb.Append($"\r\n<QtyItem>{item.Cantidad.ToString(CultureInfo.InvariantCulture)}</QtyItem>");
             if (!string.IsNullOrEmpty(item.UnidadMedida?.Trim()))
                 sb.Append($"\r\n<UnmdItem>{EscapeXml(item.UnidadMedida.Trim())}</UnmdItem>");
             if (item.PrecioUnitario > 0)
