@@ -1,4 +1,5 @@
 using BoletaApp.Core;
+using DteSiiChile.Models;
 
 namespace BoletaApp;
 
@@ -25,7 +26,7 @@ public partial class EmitirPage : ContentPage
     /// Picker index 1 maps to type 41 (exempt); every other index, including -1 when nothing is
     /// selected, maps to 39 (taxed).
     /// </summary>
-    private int TipoSeleccionado => TipoPicker.SelectedIndex == 1 ? 41 : 39;
+    private int TipoSeleccionado => TipoPicker.SelectedIndex == 1 ? Sii.Tipos.BoletaExenta : 39;
 
     private void RefreshHeader()
     {
@@ -74,7 +75,7 @@ public partial class EmitirPage : ContentPage
             Nombre = NombreEntry.Text.Trim(),
             Cantidad = cant,
             PrecioUnitario = precio,
-            Exento = ExentoCheck.IsChecked || TipoSeleccionado == 41,
+            Exento = ExentoCheck.IsChecked || TipoSeleccionado == Sii.Tipos.BoletaExenta,
         });
 
         CodigoEntry.Text = "";

@@ -1,4 +1,5 @@
 using System.Text;
+using DteSiiChile.Models;
 using ZXing;
 using ZXing.Common;
 using ZXing.PDF417;
@@ -178,7 +179,7 @@ public static class ReceiptRenderer
         // dash: ---- del resumen, dimensionado al ancho de papel.
         string dash = new string('-', widthMm >= 80 ? 46 : 30);
         // Tipo 41 gets the exempt title. Every other value gets the regular title.
-        string tipoNombre = rec.Tipo == 41 ? "BOLETA EXENTA ELECTRONICA" : "BOLETA ELECTRONICA";
+        string tipoNombre = rec.Tipo == Sii.Tipos.BoletaExenta ? "BOLETA EXENTA ELECTRONICA" : "BOLETA ELECTRONICA";
 
         // —— Función de dibujo única con altura dinámica ——
         // El primer pase mide (c = null) y obtiene la altura; el segundo dibuja en un lienzo

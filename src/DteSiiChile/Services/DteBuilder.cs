@@ -217,7 +217,7 @@ public static class DteBuilder
         return sb.ToString();
     }
 
-    public static bool IsBoleta(int tipoDte) => tipoDte == 39 || tipoDte == 41;
+    public static bool IsBoleta(int tipoDte) => tipoDte == 39 || tipoDte == Sii.Tipos.BoletaExenta;
 
     /// <summary>
     /// Integral values print with no decimals (12.00 gives "12"); others print up to six decimals
