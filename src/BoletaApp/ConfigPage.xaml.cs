@@ -185,8 +185,7 @@ public partial class ConfigPage : ContentPage
             _svc.Settings.Ambiente = ProdSwitch.IsToggled ? "prod" : "cert";
             _svc.SaveSettings();
 
-            int cant;
-            if (!int.TryParse(CantFoliosEntry.Text?.Trim(), out cant) || cant <= 0)
+            if (!int.TryParse(CantFoliosEntry.Text?.Trim(), out var cant) || cant <= 0)
             {
                 await DisplayAlert("Cantidad", "Escribe una cantidad de folios válida.", "OK");
                 return;
@@ -330,12 +329,10 @@ public partial class ConfigPage : ContentPage
         emisor.Ciudad       = CiudadEntry.Text?.Trim() ?? "";
         emisor.Correo       = CorreoEntry.Text?.Trim() ?? "";
         emisor.Telefono     = TelefonoEntry.Text?.Trim() ?? "";
-        int aco;
-        int.TryParse(ActecoEntry.Text, out aco);
+        int.TryParse(ActecoEntry.Text, out var aco);
         emisor.Acteco       = aco;
         emisor.FchResol     = string.IsNullOrWhiteSpace(FchResolEntry.Text) ? "2011-01-14" : FchResolEntry.Text.Trim();
-        int nr;
-        int.TryParse(NroResolEntry.Text, out nr);
+        int.TryParse(NroResolEntry.Text, out var nr);
         emisor.NroResol     = nr;
         _svc.SaveEmisor();
 

@@ -244,9 +244,8 @@ public class BoletaService
         // equals gravados. Example: 1000 gives neto 840, iva 160.
         long neto  = gravados == 0 ? 0 : (long)Math.Round(gravados / 1.19m, MidpointRounding.AwayFromZero);
         long iva   = gravados - neto;
-        long exento = exentos;
         long total = gravados + exentos;
-        return (neto, iva, exento, total);
+        return (neto, iva, exentos, total);
     }
 
     // ---------- Emisión ----------

@@ -28,8 +28,7 @@ public class DteProcessor
     {
         // Only the SII envelope is returned. The client envelope is built and signed but discarded
         // here.
-        var (sii, client) = ProcessDual(dte, caf, outputPath, null);
-        return sii;
+        return ProcessDual(dte, caf, outputPath, null).SiiXml;
     }
 
     /// <summary>

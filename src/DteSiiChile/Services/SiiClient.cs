@@ -521,7 +521,7 @@ public class SiiClient
 
         // 1) Autenticación cert -> TOKEN
         var referencia = $"{foliosHost}/cvc_cgi/dte/of_solicita_folios_dcto";
-        Console.WriteLine(string.Concat("  Autenticando con certificado en ", autHost, " ..."));
+        Console.WriteLine("  Autenticando con certificado en " + autHost + " ...");
         var autUrl = $"{autHost}/cgi_AUT2000/CAutInicio.cgi?{referencia}";
         // The TOKEN cookie is read for the folios host, not the auth host, so it is there only if
         // the sign-in redirects were followed and the cookie was scoped to that domain. An empty
@@ -669,7 +669,7 @@ public class SiiClient
                             || c == '-' || c == '_' || c == '.' || c == '*';
             if (unreserved) sb.Append(c);
             else if (c == ' ') sb.Append('+');
-            else sb.Append('%').Append(((int)b).ToString("X2"));
+            else sb.Append('%').Append(b.ToString("X2"));
         }
         return sb.ToString();
     }
